@@ -390,7 +390,8 @@ namespace DynamicStorageAmmunitionPiles
         }
 
         /// <summary>
-        /// Every input, including null and unknown strings, returns "Occupied Slots".
+        /// "Storage Capacity" in any case returns itself; every other input, including null and unknown strings,
+        /// returns "Occupied Slots".
         /// </summary>
         internal static string NormalizeFillBasis(string value)
         {
@@ -403,6 +404,10 @@ namespace DynamicStorageAmmunitionPiles
                 || String.Equals(value, "Stored Item Count", StringComparison.OrdinalIgnoreCase))
             {
                 return "Occupied Slots";
+            }
+            if (String.Equals(value, "Storage Capacity", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Storage Capacity";
             }
             return "Occupied Slots";
         }
