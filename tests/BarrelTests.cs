@@ -50,13 +50,20 @@ namespace DynamicStorageAmmunitionPiles.Tests
             Assert.Equal(new Vector2i(8, 5), GridOf(second));
         }
 
-        [Fact]
-        public void AStackBeyondAShrunkCapacityStaysWithAWarningUntilItIsTakenOut()
+        /// <summary>At 40 slots ten arrows go onto slot 7,4; then the capacity drops to 10 slots.</summary>
+        private static Container BarrelWithAStackBeyondTenSlots()
         {
             Set(Slots, "Ammunition Barrel Slots", 40);
             Container barrel = Place("DSAP_ArrowBarrel", "ArrowWood");
             Assert.True(barrel.GetInventory().MoveItemToThis(Carried, Carried.GetAllItems()[2], 10, 7, 4));
             Set(Slots, "Ammunition Barrel Slots", 10);
+            return barrel;
+        }
+
+        [Fact]
+        public void AStackBeyondAShrunkCapacityStaysWithAWarningUntilItIsTakenOut()
+        {
+            Container barrel = BarrelWithAStackBeyondTenSlots();
             Assert.Equal(new Vector2i(8, 10), GridOf(barrel));
             Assert.Equal(new Vector2i(7, 4), barrel.GetInventory().GetAllItems()[0].m_gridPos);
             Assert.Contains("1 stack(s) lie beyond the 10-slot capacity.", barrel.GetHoverText());
@@ -69,11 +76,7 @@ namespace DynamicStorageAmmunitionPiles.Tests
         [Fact]
         public void AReloadKeepsAStackBeyondTheCapacity()
         {
-            Set(Slots, "Ammunition Barrel Slots", 40);
-            Container barrel = Place("DSAP_ArrowBarrel", "ArrowWood");
-            Assert.True(barrel.GetInventory().MoveItemToThis(Carried, Carried.GetAllItems()[2], 10, 7, 4));
-            Set(Slots, "Ammunition Barrel Slots", 10);
-            barrel = Reloaded(barrel);
+            Container barrel = Reloaded(BarrelWithAStackBeyondTenSlots());
             Assert.Equal(new Vector2i(8, 10), GridOf(barrel));
             Assert.Equal(10, barrel.GetInventory().GetItemAt(7, 4).m_stack);
         }

@@ -27,7 +27,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         R = 114
     }
 
