@@ -210,10 +210,11 @@ namespace DynamicStorageAmmunitionPiles
             savedFillBasis = NormalizeFillBasis(String.IsNullOrEmpty(savedFillBasis) ? template.FillBasis : savedFillBasis);
             savedFull = NormalizeLooksFullAt(String.IsNullOrEmpty(savedFull) ? template.LooksFullAt : savedFull);
 
-            // Setting applied stops the Update polling. After this, config changes reach this
-            // barrel only through ApplyCurrentTemplateFromConfig.
+            // Setting applied stops the Update polling, so it stays false while a placement snapshot
+            // still waits for ownership. After this, config changes reach this barrel only through
+            // ApplyCurrentTemplateFromConfig.
             ApplyAppearance(savedScale, savedHeight, savedAmmoScale, savedFillBasis, savedFull);
-            applied = true;
+            applied = !pendingPlacementSnapshot;
         }
 
         internal void SavePlacementDefaults()

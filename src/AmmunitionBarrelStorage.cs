@@ -28,6 +28,10 @@ namespace DynamicStorageAmmunitionPiles
         private float lastRejectMessageTime = -10f;
         private bool mixedWarningShown;
         /// <summary>
+        /// Set once the current inventory has been seen holding items; until then it may not be loaded yet.
+        /// </summary>
+        private bool contentsSeen;
+        /// <summary>
         /// Maps each live inventory to the barrel that owns it so the static Harmony prefixes can
         /// find the barrel from an Inventory instance. Entries are added in RefreshState and
         /// removed on disable or destroy.
@@ -122,6 +126,7 @@ namespace DynamicStorageAmmunitionPiles
             {
                 this.UnregisterInventory();
                 this.inventory = currentInventory;
+                this.contentsSeen = false;
                 if (this.inventory != null)
                 {
                     Registry[this.inventory] = this;
@@ -140,9 +145,14 @@ namespace DynamicStorageAmmunitionPiles
                 ? inventoryAssignment
                 : zdoAssignment;
 
-            // A truly empty inventory clears the lock even if the ZDO still holds a type, which is
-            // what releases the barrel for a new ammunition type.
-            if (this.inventory != null && this.inventory.GetAllItems().Count == 0)
+            if (this.inventory != null && this.inventory.GetAllItems().Count > 0)
+            {
+                this.contentsSeen = true;
+            }
+
+            // An inventory emptied after its contents were seen clears the lock even if the ZDO still
+            // holds a type, which is what releases the barrel for a new ammunition type.
+            if (this.contentsSeen && this.inventory != null && this.inventory.GetAllItems().Count == 0)
             {
                 resolvedAssignment = null;
                 count = 0;
@@ -297,7 +307,7 @@ namespace DynamicStorageAmmunitionPiles
             int usedSlots;
             string inventoryAssignment = this.ResolveAssignmentFromInventory(out mixed, out count, out usedSlots);
             // With no ammunition currently inside, the cached assignment still applies; it is null
-            // once RefreshState has seen the inventory empty.
+            // once RefreshState has seen the inventory emptied.
             if (string.IsNullOrEmpty(inventoryAssignment))
             {
                 inventoryAssignment = this.assignedPrefab;
