@@ -385,29 +385,29 @@ namespace DynamicStorageAmmunitionPiles
             // The live slot count is owned by Jotunn's server-synced config and is applied by
             // AmmunitionBarrelCapacity when the exact runtime Container component is present.
             if (!prefab.GetComponent<AmmunitionBarrelCapacity>()) { prefab.AddComponent<AmmunitionBarrelCapacity>(); }
-            int grid10Width;
-            int grid10Height;
+            int gridWidth;
+            int gridHeight;
             // Grid size depends on whether the capacity protection patches were installed. If they
             // were, the grid follows the server slot setting, e.g. 40 gives 8x5. If not, the
             // prefab keeps a fixed 10x10 grid whatever the configured slot count is.
             if (AmmunitionBarrelCapacityPatches.ProtectionAvailable)
             {
-                GetStorageGrid(BarrelStorageCapacity, out grid10Width, out grid10Height);
+                GetStorageGrid(BarrelStorageCapacity, out gridWidth, out gridHeight);
             }
             else
             {
-                grid10Width = 10;
-                grid10Height = 10;
+                gridWidth = 10;
+                gridHeight = 10;
             }
-            container.m_width = grid10Width;
-            container.m_height = grid10Height;
+            container.m_width = gridWidth;
+            container.m_height = gridHeight;
             if (!prefab.GetComponent<AmmunitionBarrelStorage>()) { prefab.AddComponent<AmmunitionBarrelStorage>(); }
 
             if (!prefab.GetComponent<AmmunitionBarrelVisual>()) { prefab.AddComponent<AmmunitionBarrelVisual>(); }
 
-            // The unscaled clone scale must be read before line 359 multiplies it. Both the
-            // appearance component and later template refreshes multiply from this value, so a
-            // scale change never compounds on a scale that was already applied.
+            // The unscaled clone scale must be read before the template scale below multiplies it.
+            // Both the appearance component and later template refreshes multiply from this value,
+            // so a scale change never compounds on a scale that was already applied.
             Vector3 baseScale = prefab.transform.localScale;
             registeredBaseScales[definition.Kind] = baseScale;
             AmmunitionBarrelAppearance appearance = prefab.GetComponent<AmmunitionBarrelAppearance>();
