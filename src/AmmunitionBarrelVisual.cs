@@ -63,9 +63,9 @@ namespace DynamicStorageAmmunitionPiles
             }
 
             AmmunitionBarrelAppearance appearance = GetComponent<AmmunitionBarrelAppearance>();
-            // 0.8 is the model scale used when no appearance component is present; RebuildVisuals
-            // applies the same default.
-            float targetModelScale = appearance ? appearance.CurrentAmmoModelScale : 0.8f;
+            // The default model scale is used when no appearance component is present;
+            // RebuildVisuals applies the same default.
+            float targetModelScale = appearance ? appearance.CurrentAmmoModelScale : AmmunitionBarrelAppearance.DefaultAmmoModelScale;
 
             // Rebuild when the ammunition, the model scale, or the built visuals have changed.
             if (!string.Equals(builtPrefabName, pendingPrefabName, StringComparison.Ordinal) ||
@@ -179,7 +179,7 @@ namespace DynamicStorageAmmunitionPiles
                 : new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(0.88f, 1.0f, 0.89f));
 
             AmmunitionBarrelAppearance appearance = GetComponent<AmmunitionBarrelAppearance>();
-            float modelScale = appearance ? appearance.CurrentAmmoModelScale : 0.8f;
+            float modelScale = appearance ? appearance.CurrentAmmoModelScale : AmmunitionBarrelAppearance.DefaultAmmoModelScale;
             // The scale stored for comparison in Refresh is the clamped one, so a configured value
             // outside 0.35 to 2.5 rebuilds on every refresh.
             modelScale = Mathf.Clamp(modelScale, 0.35f, 2.5f);
@@ -217,23 +217,23 @@ namespace DynamicStorageAmmunitionPiles
             }
 
             // Align the prefab's own long axis to up.
-            Vector3 s = local.size;
+            Vector3 size = local.size;
             Vector3 majorLocalAxis;
             float vanillaMajorLength;
-            if (s.x >= s.y && s.x >= s.z)
+            if (size.x >= size.y && size.x >= size.z)
             {
                 majorLocalAxis = Vector3.right;
-                vanillaMajorLength = s.x;
+                vanillaMajorLength = size.x;
             }
-            else if (s.z >= s.x && s.z >= s.y)
+            else if (size.z >= size.x && size.z >= size.y)
             {
                 majorLocalAxis = Vector3.forward;
-                vanillaMajorLength = s.z;
+                vanillaMajorLength = size.z;
             }
             else
             {
                 majorLocalAxis = Vector3.up;
-                vanillaMajorLength = s.y;
+                vanillaMajorLength = size.y;
             }
 
             Quaternion upAlignment = Quaternion.FromToRotation(majorLocalAxis, Vector3.up);
@@ -244,9 +244,9 @@ namespace DynamicStorageAmmunitionPiles
             geometry.transform.localPosition = -local.center;
 
             float vesselHeight = Mathf.Max(0.1f, vessel.size.y);
-            // Opening is the scaled length of the long axis; half of it lifts each upright model
-            // so its lower end sits near the bottom of the barrel interior.
-            float opening = Mathf.Max(0.01f, vanillaMajorLength * modelScale);
+            // Half the scaled length of the long axis lifts each upright model so its lower end sits
+            // near the bottom of the barrel interior.
+            float scaledMajorLength = Mathf.Max(0.01f, vanillaMajorLength * modelScale);
             // 0.56 of the smaller horizontal half-extent keeps the spiral inside the rim of a
             // non-square barrel.
             float radius = Mathf.Min(vessel.extents.x, vessel.extents.z) * 0.56f;
@@ -266,8 +266,8 @@ namespace DynamicStorageAmmunitionPiles
                 float horizontalDistance = radius * ringDistance;
                 float x = Mathf.Cos(angle) * horizontalDistance;
                 float z = Mathf.Sin(angle) * horizontalDistance;
-                float nearMouth = vesselHeight * 0.08f;
-                float y = vessel.min.y + nearMouth + (opening * 0.5f);
+                float bottomClearance = vesselHeight * 0.08f;
+                float y = vessel.min.y + bottomClearance + (scaledMajorLength * 0.5f);
                 // (index * 7 % 9) - 4 cycles through -4..4 in a scrambled order, shifting heights
                 // by up to 4 * 1.8% of the barrel height.
                 y += ((index * 7 % 9) - 4) * vesselHeight * 0.018f;
@@ -430,8 +430,8 @@ namespace DynamicStorageAmmunitionPiles
         private static void EncapsulateTransformedBounds(Bounds sourceBounds, Matrix4x4 matrix,
             ref Bounds combined, ref bool initialized)
         {
-            Vector3 mi = sourceBounds.min;
-            Vector3 ma = sourceBounds.max;
+            Vector3 min = sourceBounds.min;
+            Vector3 max = sourceBounds.max;
             // All eight corners are transformed because a rotated box's extremes can be at any
             // corner; transforming only min and max would give a wrong box.
             for (int ix = 0; ix < 2; ix++)
@@ -441,9 +441,9 @@ namespace DynamicStorageAmmunitionPiles
                     for (int iz = 0; iz < 2; iz++)
                     {
                         Vector3 corner = new Vector3(
-                            ix == 0 ? mi.x : ma.x,
-                            iy == 0 ? mi.y : ma.y,
-                            iz == 0 ? mi.z : ma.z);
+                            ix == 0 ? min.x : max.x,
+                            iy == 0 ? min.y : max.y,
+                            iz == 0 ? min.z : max.z);
                         Vector3 transformed = matrix.MultiplyPoint3x4(corner);
                         if (!initialized)
                         {
