@@ -116,7 +116,7 @@ namespace DynamicStorageAmmunitionPiles
                 return;
             }
 
-            // Handle the one-frame ownership race: if BarrelPlacementPatch wrote our
+            // Handle the one-frame ownership race: if AmmunitionBarrelPlacementPatches wrote our
             // placement choice but this script's initial Start() call ran before the
             // client became ZDO owner, commit the snapshot immediately on ownership.
             if (pendingPlacementSnapshot)
